@@ -48,7 +48,7 @@ sealed class ViewerSession {
       try{
         state(attempt==0?"正在连接":"正在重连");
         context.Life.CancelAfter((int)Math.Min(12000,wait));
-        await context.Socket.ConnectAsync(new Uri("https://remote-test.example".Replace("https:","wss:")+"/socket"),context.Life.Token).ConfigureAwait(false);
+        await context.Socket.ConnectAsync(new Uri((Environment.GetEnvironmentVariable("PRIVATEREMOTE_SERVER")??"https://remote-test.example").Replace("https:","wss:")+"/socket"),context.Life.Token).ConfigureAwait(false);
         await SendText(context,new {type="viewer",device=device,resume=resume}).ConfigureAwait(false);
         var receive=Receive(context); var watch=Watch(context);
         // Whichever of receive or watch ends first aborts the context, which ends the other. Both
