@@ -18,7 +18,6 @@ namespace PrivateRemote.Stubs {
 sealed class RelayStandIn {
   readonly string device,name,notice; readonly bool android,viewOnly; readonly Action<string> print;
   readonly byte[] salt=CryptoBox.Random(16),key; readonly List<TcpClient> clients=new List<TcpClient>(); TcpListener listener;
-  internal int Acks;
   internal RelayStandIn(string id,string password,string displayName,bool isAndroid,bool isViewOnly,string noticeText,Action<string> output){
     device=id;name=displayName;android=isAndroid;viewOnly=isViewOnly;notice=noticeText;print=output;
     // Like a device, it keeps only the salted key, derived once as ViewerSession derives it.
@@ -79,7 +78,7 @@ sealed class RelayStandIn {
     while(true){
       byte[] packet=await Receive(socket);if(packet==null)return;
       string text=Encoding.UTF8.GetString(incoming.Decrypt(packet,4096));
-      if(Json.String(Json.Read(text),"type")=="ack")Interlocked.Increment(ref Acks);else print(text);
+      if(Json.String(Json.Read(text),"type")!="ack")print(text);
     }
   }
   async Task Frames(WebSocket socket,CryptoBox outgoing){
