@@ -25,8 +25,8 @@ sealed class ViewerSession {
     internal readonly ClientWebSocket Socket=new ClientWebSocket(); internal readonly CancellationTokenSource Life; internal readonly SemaphoreSlim SendGate=new SemaphoreSlim(1,1); internal readonly object Sync=new object(); internal CryptoBox Outgoing,Incoming;
     internal bool Authorized,Closed,Android; internal long Epoch,Frame,ShownAt,WireAt,StartedAt; internal int PendingBytes; internal string Peer="",Name="电脑"; internal bool CanControl=true;
     internal Context(CancellationToken token){Life=CancellationTokenSource.CreateLinkedTokenSource(token); Socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(15);}
-    internal void Abort(){lock(Sync){Closed=true;Authorized=false;}Life.Cancel();try{Socket.Abort();}catch(ObjectDisposedException){}}
-    public void Dispose(){Abort();lock(Sync){if(Outgoing!=null)Outgoing.Dispose();if(Incoming!=null)Incoming.Dispose();}Socket.Dispose();}
+    internal void Abort(){lock(Sync){Closed=true;Authorized=false;}try{Life.Cancel();Socket.Abort();}catch(ObjectDisposedException){}}
+    public void Dispose(){Abort();lock(Sync){if(Outgoing!=null)Outgoing.Dispose();if(Incoming!=null)Incoming.Dispose();}Socket.Dispose();Life.Dispose();}
   }
   internal ViewerSession(string id,string secret,Action<string> onState,Func<Bitmap,bool,Action,Task<bool>> show,Action<string> onAuthenticated,Action<string> onInfo){
     device=id;password=secret;state=onState;present=show;authenticated=onAuthenticated;information=onInfo;
