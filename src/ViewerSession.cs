@@ -4,16 +4,12 @@ using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net.Http;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Diagnostics;
-using System.Security;
 using System.Security.Authentication;
-using Microsoft.Win32;
 namespace PrivateRemote {
 sealed class ViewerSession {
   readonly string device, password; readonly Action<string> state, authenticated, information; readonly Func<Bitmap,bool,Action,Task<bool>> present;
