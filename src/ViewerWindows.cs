@@ -39,8 +39,6 @@ namespace PrivateRemote {
                 Margin = Padding.Empty, Padding = Padding.Empty
             };
             foreach (string key in new[] { "back", "home", "recents" }) {
-                // Captures a per-iteration copy for the click handler.
-                string action = key;
                 QuietButton button = new QuietButton(key == "back" ? "返回" : key == "home" ? "主页" : "任务", null) {
                     Width = U(46), Height = U(48), Margin = Padding.Empty };
                 button.Click += (s, e) => {
@@ -48,7 +46,7 @@ namespace PrivateRemote {
                     // viewer itself. Release local control before pressing the
                     // active application's buttons.
                     surface.ReleaseInput();
-                    session.Input("nav", new Dictionary<string, object> { { "key", action } });
+                    session.Input("nav", new Dictionary<string, object> { { "key", key } });
                     surface.Focus();
                 };
                 navigation.Controls.Add(button);
