@@ -378,14 +378,14 @@ namespace PrivateRemote {
             if (message.Msg == 0x10D) composing = true; // IME start
             if (message.Msg == 0x10E) composing = false; // IME end
             if (message.Msg == 0x10F) {
+                const uint resultString = 0x0800;
                 long composition = message.LParam.ToInt64();
                 // Acts only on messages that carry a committed result string. Intermediate
                 // composition updates fall through to the base handler.
-                if ((composition & 0x800L) != 0) {
+                if ((composition & resultString) != 0) {
                     IntPtr context = ImmGetContext(Handle);
                     if (context != IntPtr.Zero) {
                         try {
-                            const uint resultString = 0x0800;
                             int byteCount = ImmGetCompositionStringW(context, resultString, null, 0);
                             // The returned length is in bytes of UTF-16. Odd counts and counts
                             // above 1000 bytes, which is 500 characters, are ignored rather than
