@@ -142,7 +142,8 @@ sealed class ViewerSession {
         // After the first shown frame the connect timeout is lifted, and the 45-second budget
         // restarts from now.
         context.Life.Token.ThrowIfCancellationRequested();context.Life.CancelAfter(Timeout.Infinite);Interlocked.Exchange(ref lastFrameAt,clock.ElapsedMilliseconds);
-        if(!remembered){remembered=true;authenticated(context.Name);}        if(firstFrame||reset)state("已连接 · "+context.Name+(canControl?"":" · 仅查看"));
+        if(!remembered){remembered=true;authenticated(context.Name);}
+        if(firstFrame||reset)state("已连接 · "+context.Name+(canControl?"":" · 仅查看"));
         await SendEncrypted(context,new{type="ack",frame=frame}).ConfigureAwait(false);
         }finally{if(bitmap!=null)bitmap.Dispose();Array.Clear(plain,0,plain.Length);}
       }
