@@ -30,12 +30,12 @@ sealed class RelayStandIn {
     port=new RelayStandIn(plain[0],plain[1],plain[3],isAndroid,isViewOnly,text,Console.WriteLine).Start(port);
     Console.WriteLine("正在监听 ws://127.0.0.1:"+port);Thread.Sleep(Timeout.Infinite);return 0;
   }
-  internal int Start(int port){listener=new TcpListener(IPAddress.Loopback,port);listener.Start();var accepting=Accept();return ((IPEndPoint)listener.LocalEndpoint).Port;}
+  internal int Start(int port){listener=new TcpListener(IPAddress.Loopback,port);listener.Start();_=Accept();return ((IPEndPoint)listener.LocalEndpoint).Port;}
   internal void Stop(){listener.Stop();Drop();}
   // Cuts every open connection, as a relay that goes away would.
   internal void Drop(){lock(clients)foreach(var client in clients)client.Close();}
   async Task Accept(){
-    while(true){TcpClient client;try{client=await listener.AcceptTcpClientAsync().ConfigureAwait(false);}catch(Exception){return;}var serving=Serve(client);}
+    while(true){TcpClient client;try{client=await listener.AcceptTcpClientAsync().ConfigureAwait(false);}catch(Exception){return;}_=Serve(client);}
   }
   async Task Serve(TcpClient client){
     lock(clients)clients.Add(client);
